@@ -15,7 +15,7 @@ using System.Text;
 namespace AutoMate.Plugins.Crm.Client
 {
     /// <summary>
-    /// A CrmClient over the Dynamics CRM Web API (v9.0): JSON over HTTP, one call at a time.
+    /// A CrmClient over the Dynamics CRM Web API (v9.0).
     /// </summary>
     public class DynamicsCrmClient : CrmClient
     {
@@ -36,8 +36,7 @@ namespace AutoMate.Plugins.Crm.Client
         }
 
         /// <summary>
-        /// Finds the organization's Web API and asks it who we are, so a wrong server,
-        /// organization or password fails here.
+        /// Ends by asking who we are, so a wrong server, organization or password fails here.
         /// </summary>
         public override void Connect()
         {
@@ -96,9 +95,6 @@ namespace AutoMate.Plugins.Crm.Client
             return ToDataSet(IdName(entityLogicalName), new[] { record });
         }
 
-        /// <summary>
-        /// An advanced query is sent as FetchXML; otherwise the columns, if any, are selected.
-        /// </summary>
         public override DataSet List(string entityLogicalName, QueryType queryType, string columns, string query)
         {
             var filter = queryType == QueryType.AdvancedQuery ? "?fetchXml=" + Uri.EscapeDataString(query) : Select(columns);
@@ -125,9 +121,6 @@ namespace AutoMate.Plugins.Crm.Client
             Send(HttpMethod.Put, path, definition, "MSCRM.MergeLabels", "true");
         }
 
-        /// <summary>
-        /// Returns the id of the asynchronous job that runs the workflow.
-        /// </summary>
         public override string RunWorkflow(string workflowId, string entityId)
         {
             var action = $"workflows({workflowId})/Microsoft.Dynamics.CRM.ExecuteWorkflow";
@@ -160,9 +153,6 @@ namespace AutoMate.Plugins.Crm.Client
             return (string)Read(instance)["ApiUrl"];
         }
 
-        /// <summary>
-        /// The entity's metadata, asked once per logical name.
-        /// </summary>
         private JObject Definition(string entityLogicalName)
         {
             if (!definitions.TryGetValue(entityLogicalName, out var definition))
@@ -183,9 +173,6 @@ namespace AutoMate.Plugins.Crm.Client
                 : "?$select=" + string.Join(",", columns.Split(',').Select(c => c.Trim()));
         }
 
-        /// <summary>
-        /// The record's JSON body: each value typed by its attribute's type.
-        /// </summary>
         private JObject Record(IEnumerable<AttributeConstruct> attributes)
         {
             var record = new JObject();
@@ -223,10 +210,7 @@ namespace AutoMate.Plugins.Crm.Client
             return record;
         }
 
-        /// <summary>
-        /// Column Id holds the primary id; the other columns are the records' properties in
-        /// order, without annotations.
-        /// </summary>
+        // Column Id holds the primary id, then the records' other properties without annotations.
         private static DataSet ToDataSet(string idName, IEnumerable<JToken> records)
         {
             var columns = new List<string> { "Id" };
@@ -249,11 +233,7 @@ namespace AutoMate.Plugins.Crm.Client
 
         private JObject Read(string path) => Json(Send(HttpMethod.Get, path));
 
-        /// <summary>
-        /// Sends a request to a URL, or to a path under the Web API root, with a token when signed
-        /// in through OAuth; headers come as name, value pairs. An answer that is not a success
-        /// throws with the server's message.
-        /// </summary>
+        // Headers come as name, value pairs; a path is taken under the Web API root.
         private HttpResponseMessage Send(HttpMethod method, string path, JObject body = null, params string[] headers)
         {
             var url = path.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? path : apiRoot + path;
@@ -273,9 +253,6 @@ namespace AutoMate.Plugins.Crm.Client
             return Check(http.SendAsync(request).GetAwaiter().GetResult());
         }
 
-        /// <summary>
-        /// Signs in with the user's password for the server of the URL, once per server.
-        /// </summary>
         private string Token(string url)
         {
             var resource = new Uri(url).GetLeftPart(UriPartial.Authority);
@@ -315,9 +292,6 @@ namespace AutoMate.Plugins.Crm.Client
             throw new InvalidOperationException(message ?? $"{(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        /// <summary>
-        /// The answer's JSON, with dates left as the server wrote them.
-        /// </summary>
         private static JObject Json(HttpResponseMessage response)
         {
             var text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();

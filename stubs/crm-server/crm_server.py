@@ -21,7 +21,7 @@ def text(value):
 
 
 def error(message):
-    return {'error': {'code': '0x80040217', 'message': message}}
+    return {'error': {'message': message}}
 
 
 def audit(table, key, operation, names):
@@ -35,7 +35,7 @@ def audit(table, key, operation, names):
 
 
 def write(table, key, body):
-    """Creates (key None) or updates a record; a lookup n@odata.bind is kept as _n_value."""
+    # creates (key None) or updates a record; a lookup n@odata.bind is kept as _n_value
     changes = {}
     for name, value in body.items():
         if name.endswith('@odata.bind'):
@@ -131,7 +131,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(200, {'token_type': 'Bearer', 'access_token': token, 'resource': form.get('resource')})
             return self.reply(400, {'error': 'invalid_grant', 'error_description': 'wrong user name or password'})
         if not self.authorized():
-            return self.reply(401, error('the user is not signed in'), [('WWW-Authenticate', 'Basic realm="crm"')])
+            return self.reply(401, error('The user is not signed in'), [('WWW-Authenticate', 'Basic realm="crm"')])
         instance = re.fullmatch(r"/api/discovery/v9\.0/Instances\(UniqueName='([^']*)'\)", path)
         if instance:
             if instance[1] != args.organization:
@@ -166,7 +166,7 @@ class Handler(BaseHTTPRequestHandler):
         table, key, action = target.groups()
         rows = tables.setdefault(table, {})
         if key is not None and key not in rows:
-            return self.reply(404, error('%s with id = %s does not exist' % (table, key)))
+            return self.reply(404, error('%s With Id = %s Does Not Exist' % (table, key)))
         if action:
             if table != 'workflow':
                 return self.reply(404, error('%s is not a workflow' % table))

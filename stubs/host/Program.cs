@@ -68,9 +68,7 @@ namespace AutoMate.Plugins.Runtime
             return 0;
         }
 
-        /// <summary>
-        /// Sets the target's same-named string, int, bool and enum properties from the values.
-        /// </summary>
+        // Sets the target's same-named string, int, bool and enum properties.
         private static object Fill(object target, IDictionary<string, string> values)
         {
             foreach (var value in values)

@@ -9,13 +9,11 @@ using System.Text.RegularExpressions;
 
 namespace AutoMate.Plugins.Runtime
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class PluginAttribute : Attribute
     {
         public Type DefinedBy { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class ActivityRuntimeAttribute : Attribute
     {
         public Type Executes { get; set; }
@@ -42,9 +40,7 @@ namespace AutoMate.Plugins.Runtime
         public object Binder { get; set; }
     }
 
-    /// <summary>
-    /// One task's state: its variables, datasets and sessions, and whether it is being aborted.
-    /// </summary>
+    // One task's state: its variables, datasets and sessions, and whether it is being aborted.
     public class AmRuntime
     {
         public Dictionary<string, string> Variables { get; } = new Dictionary<string, string>();
@@ -57,10 +53,7 @@ namespace AutoMate.Plugins.Runtime
             IsAborting = true;
         }
 
-        /// <summary>
-        /// Runs one step of the given activity through the runtime class of this plug-in that
-        /// executes it.
-        /// </summary>
+        // Runs one step through the plug-in's runtime class that executes the activity.
         public void Run(Type activity, ExecuteArgs args)
         {
             var type = GetType().Assembly.GetTypes()
@@ -70,9 +63,7 @@ namespace AutoMate.Plugins.Runtime
             runtime.Execute(args);
         }
 
-        /// <summary>
-        /// Replaces each %name% by the value of that variable; unknown names stay as written.
-        /// </summary>
+        // Replaces each %name% by that variable's value; unknown names stay as written.
         public string Expand(string text)
         {
             return text == null ? null : Regex.Replace(text, "%([^%]+)%",
@@ -91,9 +82,7 @@ namespace AutoMate.Plugins.Runtime
 
         internal void Execute(ExecuteArgs args) => ExecuteStep(args);
 
-        /// <summary>
-        /// A console has no message loop, so there is nothing to pump.
-        /// </summary>
+        // A console has no message loop to pump.
         public void PumpMessages()
         {
         }
