@@ -110,6 +110,7 @@ namespace Tests
             var path = Path.GetTempFileName();
             File.WriteAllText(path, "hello");
             var note = Client.UploadAttachment(path, "text/plain", Create("contact", "lastname", "string", "Doe"), "contact");
+            File.WriteAllText(path, "old");
             Run<DownloadAttachmentActivity>(At(new DownloadAttachmentBinder { REntityId = note, RDestination = path, bOverwrite = true }));
             Assert.Equal("hello", File.ReadAllText(path));
         }
