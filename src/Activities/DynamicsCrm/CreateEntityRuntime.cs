@@ -18,8 +18,6 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 		/// </summary>
 		protected override void ExecuteStep(ExecuteArgs args)
         {
-			var parameters = args.Parameters;
-
 			var binder = args.Binder as CreateEntityBinder;
 			var entityLogicalName = binder.REntity;
 			var variableNameEntityId = binder.RResultVariable;

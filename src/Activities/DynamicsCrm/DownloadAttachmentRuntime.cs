@@ -19,7 +19,6 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
         /// <param name="args">arguments for CRM2011 downloadattachment action</param>
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var parameters = args.Parameters;
             var binder = args.Binder as DownloadAttachmentBinder;
             var entityId = binder.REntityId;
             var destination = binder.RDestination;

@@ -17,8 +17,6 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 		/// </summary>
 		protected override void ExecuteStep(ExecuteArgs args)
         {
-			var parameters = args.Parameters;
-
 			var binder = args.Binder as EnableDisableAuditBinder;
 			var action = binder.Action;
 

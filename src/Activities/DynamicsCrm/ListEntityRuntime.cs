@@ -14,8 +14,6 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 	{
 		protected override void ExecuteStep(ExecuteArgs args)
         {
-			var parameters = args.Parameters;
-
 			var binder = args.Binder as ListEntityBinder;
 			var entityLogicalName = binder.REntity;
 			// Empty columns with NoQueryColumnsFilter means a plain listing of the entity.

@@ -15,8 +15,6 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 		/// </summary>
 		protected override void ExecuteStep(ExecuteArgs args)
         {
-			var parameters = args.Parameters;
-
 			var binder = args.Binder as StartWorkflowBinder;
 			var workflowId = binder.RQWorkflowId;
 			var entityId = binder.REntityId;
