@@ -6,6 +6,7 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
     using AutoMate.Plugins.Crm.Activities.DynamicsCrm;
     using AutoMate.Plugins.Crm.Actions;
     using AutoMate.Plugins.Runtime;
+    using AutoMate.Resources.Plugins.Crm;
 
     /// <summary>
     /// AutoMate Activity DownloadAttachmentRuntime: Implements DownloadAttachmentRuntime activity
@@ -23,13 +24,13 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
             var entityId = binder.REntityId;
             var destination = binder.RDestination;
             var overwrite = binder.bOverwrite;
-            Log(Resources.Plugins.Crm.R.ActivityRunningCrmDownloadAttachment, new object[] { entityId, destination });
+            Log(R.ActivityRunningCrmDownloadAttachment, entityId, destination);
             // The existing-file check runs before any client is created, so a refused overwrite
             // costs no connection. Without overwrite set, an existing destination always stops the
             // step here.
-            if ((!overwrite == true) && (File.Exists(destination) == true))
+            if (!overwrite && File.Exists(destination))
             {
-                throw new ActivityException(CrmErrors.LocalFileExistError, Resources.Plugins.Crm.R.ErrorFileAlreadyExist_f, new object[] { destination });
+                throw new ActivityException(CrmErrors.LocalFileExistError, R.ErrorFileAlreadyExist_f, destination);
             }
             CrmClient client = GetCrmClient(binder);
             Progress = 30;
