@@ -27,13 +27,13 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 
 			// Stays empty if RunWorkflow returns nothing; the variable then receives an empty
 			// string.
-			string asynjobId = string.Empty;
+			string asyncJobId = string.Empty;
 
 			try
 			{
 				ThreadExecution.Execute(() =>
 				{
-					asynjobId = client.RunWorkflow(workflowId, entityId);
+					asyncJobId = client.RunWorkflow(workflowId, entityId);
 				}, this);
 			}
 			catch (AmAbortException)
@@ -46,7 +46,7 @@ namespace AutoMate.Plugins.Crm.Runtime.Activities.DynamicsCrm
 			}
 
 			// Reached only on success, since GetException always throws.
-			UpdateVariable(variableNameReturn, asynjobId);
+			UpdateVariable(variableNameReturn, asyncJobId);
             Progress = 90;
 		}
 	}
