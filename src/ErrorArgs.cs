@@ -1,7 +1,7 @@
 namespace AutoMate.Plugins.Crm.Runtime
 {
     /// <summary>
-    /// Carrier for error context; GetException accepts it, but every caller shown passes null.
+    /// Carrier for error context; GetException accepts it, but every caller passes null.
     /// </summary>
     public class ErrorArgs
     {
